@@ -1,0 +1,44 @@
+namespace ZalveBex.Core.Models;
+
+public class FolderItem
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString();
+    public string Name { get; set; } = string.Empty;
+    public string? ParentId { get; set; }
+    public string Icon { get; set; } = "Folder";
+    public int SortOrder { get; set; }
+}
+
+public class CommandSnippet
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString();
+    public string Title { get; set; } = string.Empty;
+    public string CommandText { get; set; } = string.Empty;
+    public string Category { get; set; } = string.Empty;
+    public bool RequiresConfirmation { get; set; }
+    public string? Description { get; set; }
+}
+
+public class SftpFileItem
+{
+    public string Name { get; set; } = string.Empty;
+    public string FullPath { get; set; } = string.Empty;
+    public long Size { get; set; }
+    public bool IsDirectory { get; set; }
+    public bool IsSymlink { get; set; }
+    public string Permissions { get; set; } = string.Empty;
+    public long OwnerUid { get; set; }
+    public long GroupGid { get; set; }
+    public DateTime LastModified { get; set; }
+}
+
+public enum ConnectionStatus
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Reconnecting,
+    Failed,
+    Error,
+    Idle
+}
