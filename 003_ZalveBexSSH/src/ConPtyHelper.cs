@@ -154,7 +154,7 @@ public class ConPtyHelper : IDisposable
         // ConPTY requires Windows 10 build 17763 or later.
         var version = Environment.OSVersion.Version;
         // Both parts must hold, e.g. 10.0.19045 passes and 10.0.17134 does not.
-        return version.Major >= 10 && version.Build >= 17763;
+        return OperatingSystem.IsWindows() && version.Major >= 10 && version.Build >= 17763;
     }
 
     /// <summary>

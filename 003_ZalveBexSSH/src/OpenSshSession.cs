@@ -41,7 +41,7 @@ public class OpenSshSession : ISshSession, IDisposable
     /// Only one group here: group 1 is the fingerprint.
     /// </summary>
     private static readonly Regex HostKeyMismatchRegex = new Regex(
-        @"WARNING: REMOTE HOST IDENTIFICATION HAS CHANGED!.*?(?:ED25519|RSA|ECDSA|DSA) key fingerprint is (SHA256:[A-Za-z0-9+/=]+)",
+        @"WARNING: REMOTE HOST IDENTIFICATION HAS CHANGED!.*?(?:ED25519|RSA|ECDSA|DSA) key (?:fingerprint|sent by the remote host) is\s*(SHA256:[A-Za-z0-9+/=]+)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
 
     public string Id { get; }
@@ -131,7 +131,9 @@ public class OpenSshSession : ISshSession, IDisposable
 
                 _pipeStdin = _pipeProcess.StandardInput;
 
-                _readTask = Task.Run(() => ReadStandardPipeOutputLoop(_pipeProcess, _cts.Token));
+                // ssh writes its prompts and warnings to stderr, so both streams feed the terminal.
+                var stderrTask = Task.Run(() => ReadStandardPipeOutputLoop(_pipeProcess, _pipeProcess.StandardError.BaseStream, _cts.Token));
+                _readTask = Task.WhenAll(Task.Run(() => ReadStandardPipeOutputLoop(_pipeProcess, _pipeProcess.StandardOutput.BaseStream, _cts.Token)), stderrTask);
             }
 
             ConnectedAtUtc = DateTime.UtcNow;
@@ -185,13 +187,13 @@ public class OpenSshSession : ISshSession, IDisposable
     /// <summary>
     /// Continuously reads standard process output redirections and feeds packets into local terminals.
     /// </summary>
-    private void ReadStandardPipeOutputLoop(Process process, CancellationToken token)
+    private void ReadStandardPipeOutputLoop(Process process, Stream stdStream, CancellationToken token)
     {
         byte[] buffer = new byte[8192];
-        using var stdStream = process.StandardOutput.BaseStream;
         try
         {
-            while (!token.IsCancellationRequested && !process.HasExited)
+            // Reads until end of stream, so what a quickly exiting ssh printed is still shown.
+            while (!token.IsCancellationRequested)
             {
                 int count = stdStream.Read(buffer, 0, buffer.Length);
                 if (count <= 0)
@@ -199,7 +201,10 @@ public class OpenSshSession : ISshSession, IDisposable
                     break;
                 }
 
-                ProcessIncomingBytes(buffer, count);
+                lock (_buffer)
+                {
+                    ProcessIncomingBytes(buffer, count);
+                }
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
