@@ -237,7 +237,8 @@ public class SftpManager : ISftpService, IDisposable
             if (_client == null || !_client.IsConnected)
                 throw new InvalidOperationException("SFTP is not connected.");
 
-            _client.ChangePermissions(remotePath, (short)permissions);
+            // SSH.NET reads the mode as octal digits written in decimal (755), so 493 is passed as 755.
+            _client.ChangePermissions(remotePath, short.Parse(Convert.ToString(permissions, 8)));
         });
     }
 
