@@ -490,7 +490,7 @@ public sealed partial class MainWindow : Window
                 var matchesQuery = string.IsNullOrEmpty(query) ||
                                    s.Title.ToLowerInvariant().Contains(query) ||
                                    s.CommandText.ToLowerInvariant().Contains(query) ||
-                                   s.Description.ToLowerInvariant().Contains(query);
+                                   (s.Description ?? string.Empty).ToLowerInvariant().Contains(query);
 
                 if (matchesCat && matchesQuery)
                 {

@@ -61,8 +61,8 @@ public class MainViewModel : INotifyPropertyChanged
     public TerminalTabViewModel? SelectedTab
     {
         get => _selectedTab;
-        // Raises HasActiveSession and ActiveHostDisplay along with SelectedTab, because both are
-        // computed from it.
+        // Raises HasActiveSession, ActiveHostDisplay and the two visibilities along with
+        // SelectedTab, because all are computed from it.
         set
         {
             if (_selectedTab != value)
@@ -71,6 +71,8 @@ public class MainViewModel : INotifyPropertyChanged
                 OnPropertyChanged(nameof(SelectedTab));
                 OnPropertyChanged(nameof(HasActiveSession));
                 OnPropertyChanged(nameof(ActiveHostDisplay));
+                OnPropertyChanged(nameof(EmptyStateVisibility));
+                OnPropertyChanged(nameof(ActiveSessionVisibility));
             }
         }
     }
@@ -136,6 +138,7 @@ public class MainViewModel : INotifyPropertyChanged
         {
             _isSftpPaneOpen = value;
             OnPropertyChanged(nameof(IsSftpPaneOpen));
+            OnPropertyChanged(nameof(SftpDrawerVisibility));
         }
     }
 
