@@ -30,6 +30,8 @@ public sealed partial class SftpControl : UserControl
     public SftpControl()
     {
         this.InitializeComponent();
+        // x:Bind reads ViewModel once; a new SftpViewModel handed in as DataContext needs a rebind.
+        DataContextChanged += (_, _) => Bindings.Update();
     }
 
     /// <summary>
