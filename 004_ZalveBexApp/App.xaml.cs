@@ -8,7 +8,8 @@ namespace ZalveBex.App;
 /// </summary>
 public partial class App : Application
 {
-    private Window? _window;
+    /// <summary>The main window, whose handle the SFTP pickers are bound to.</summary>
+    public static Window? MainWindowInstance { get; private set; }
 
     public App()
     {
@@ -17,7 +18,7 @@ public partial class App : Application
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
-        _window = new MainWindow();
-        _window.Activate();
+        MainWindowInstance = new MainWindow();
+        MainWindowInstance.Activate();
     }
 }

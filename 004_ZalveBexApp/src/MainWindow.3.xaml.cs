@@ -1,10 +1,8 @@
 /*
- * Handles four interactive actions of the main window, each building its dialog content in code
- * and awaiting a ContentDialog on this window's XamlRoot. Quick connect parses typed
- * user@host:port text into a session config and hands it to the view model. The credentials dialog
- * lists, deletes and adds saved passwords through the view model. The updates dialog checks a
- * manifest, downloads and verifies a package, launches the patcher and exits. The host key handler
- * answers a session's trust prompt or disconnects, with each dialog's state held in locals
+ * Handles two interactive actions of the main window, each building its dialog content in code
+ * and awaiting a ContentDialog on this window's XamlRoot. The credentials dialog lists, deletes
+ * and adds saved passwords through the view model. The updates dialog checks a manifest, downloads
+ * and verifies a package, launches the patcher and exits, with each dialog's state held in locals
  * captured by its button lambdas.
  */
 using Microsoft.UI.Xaml;
@@ -18,89 +16,18 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using ZalveBex.App.Theming;
 using ZalveBex.App.ViewModels;
 using ZalveBex.Core.Models;
-using ZalveBex.Core.Parsers;
 using ZalveBex.Core.Validation;
 using System.Runtime.InteropServices.WindowsRuntime;
 using VirtualKey = global::Windows.System.VirtualKey;
 using ZalveBex.Core.Events;
-using ZalveBex.Sftp;
 using ZalveBex.Updater;
 
 namespace ZalveBex.App
 {
     public sealed partial class MainWindow : Window
     {
-        /// <summary>
-        /// Parses the input in two splits: the first '@' separates the user, then the first ':' in
-        /// the rest separates the port. For example "root@db1:2200" gives user "root", host "db1"
-        /// and port 2200, while "db1" alone gives an empty user and port 22.
-        /// </summary>
-        private async Task OnQuickConnect(object sender, RoutedEventArgs e)
-        {
-            string input = QuickConnectBox.Text.Trim();
-            // Whitespace-only input trims to empty, so nothing happens and the box keeps its text.
-            if (string.IsNullOrEmpty(input))
-                return;
-
-            string parsedUser = string.Empty;
-            string address = input;
-            int parsedPort = 22;
-
-            if (address.Contains('@'))
-            {
-                // A split limit of 2 keeps any later '@' in the host part, so only the first '@'
-                // ends the username.
-                var userParts = address.Split('@', 2);
-                parsedUser = userParts[0];
-                address = userParts[1];
-            }
-
-            if (address.Contains(':'))
-            {
-                var portParts = address.Split(':', 2);
-                address = portParts[0];
-                // A port that does not parse as an integer, such as in "db1:ssh", is ignored and
-                // the default 22 stays, but the host is still cut at the colon.
-                if (int.TryParse(portParts[1], out int p))
-                {
-                    parsedPort = p;
-                }
-            }
-
-            // Validation runs only on the host part, after user and port are removed; on failure
-            // the box is not cleared, so the text can be corrected.
-            if (!HostValidator.IsValidHost(address))
-            {
-                var dlg = new ContentDialog
-                {
-                    Title = "Invalid Hostname",
-                    Content = $"'{address}' is not a valid hostname or IP address.",
-                    CloseButtonText = "OK",
-                    XamlRoot = Content.XamlRoot
-                };
-                await dlg.ShowAsync();
-                return;
-            }
-
-            // The name combines the host and the final port, so "db1" and "db1:22" both give the
-            // name "db1:22".
-            var config = new SshSessionConfig
-            {
-                Name = $"{address}:{parsedPort}",
-                Host = address,
-                Port = parsedPort,
-                Username = parsedUser
-            };
-
-            // The box is cleared before the connection is awaited, so it is already empty while
-            // the session connects.
-            QuickConnectBox.Text = string.Empty;
-            await ViewModel.ConnectSessionAsync(config);
-        }
-
         private async void OnManageCredentials(object sender, RoutedEventArgs e)
         {
             var listPanel = new StackPanel { Spacing = 6 };
@@ -196,8 +123,8 @@ namespace ZalveBex.App
         /// </summary>
         private async void OnUpdatesClick(object sender, RoutedEventArgs e)
         {
-            var currentVer = AppVersion.Current;
-            var prefs = await ViewModel.LoadPreferencesAsync();
+            var currentVer = UpdateManager.GetCurrentAppVersion();
+            var prefs = ViewModel.Settings;
 
             var manifestUrlBox = new TextBox
             {
@@ -333,81 +260,7 @@ namespace ZalveBex.App
             if (result == ContentDialogResult.Primary)
             {
                 prefs.UpdateManifestUrl = manifestUrlBox.Text.Trim();
-                await ViewModel.SavePreferencesAsync(prefs);
-            }
-        }
-
-        /// <summary>
-        /// Shows a trust dialog for a host key challenge raised by a terminal tab, then replies
-        /// through that tab. A key mismatch disconnects whichever button is pressed; for an unknown
-        /// key the primary button writes "yes" and a newline to the session input, and any other
-        /// result writes "no" and disconnects.
-        /// </summary>
-        private async void OnTerminalHostKeyChallenge(object? sender, (TerminalTabViewModel Tab, HostKeyChallengeEventArgs Args) e)
-        {
-            var contentPanel = new StackPanel { Width = 400, Spacing = 8 };
-            if (e.Args.IsKeyMismatch)
-            {
-                contentPanel.Children.Add(new TextBlock
-                {
-                    Text = "WARNING: REMOTE HOST IDENTIFICATION HAS CHANGED!",
-                    Foreground = new SolidColorBrush(Microsoft.UI.Colors.Red),
-                    FontWeight = Microsoft.UI.Text.FontWeights.Bold,
-                    TextWrapping = TextWrapping.Wrap
-                });
-                contentPanel.Children.Add(new TextBlock
-                {
-                    Text = "Someone could be eavesdropping on you right now (man-in-the-middle attack), or the host key may have been rotated.",
-                    TextWrapping = TextWrapping.Wrap
-                });
-            }
-            else
-            {
-                contentPanel.Children.Add(new TextBlock
-                {
-                    Text = $"The authenticity of host '{e.Args.Host}:{e.Args.Port}' can't be established.",
-                    TextWrapping = TextWrapping.Wrap
-                });
-            }
-
-            // The SHA-256 fingerprint uses a monospace font so it can be compared character by
-            // character.
-            contentPanel.Children.Add(new TextBlock
-            {
-                Text = $"Fingerprint: {e.Args.FingerprintSha256}",
-                FontFamily = new FontFamily("Cascadia Mono, Consolas"),
-                FontSize = 12,
-                TextWrapping = TextWrapping.Wrap
-            });
-
-            // Primary is the default button in both cases, so Enter picks Disconnect on a mismatch
-            // and Trust & Connect for an unknown key.
-            var dlg = new ContentDialog
-            {
-                Title = e.Args.IsKeyMismatch ? "Host Key Mismatch Warning" : "Verify SSH Host Key",
-                Content = contentPanel,
-                PrimaryButtonText = e.Args.IsKeyMismatch ? "Disconnect (Recommended)" : "Trust & Connect",
-                CloseButtonText = e.Args.IsKeyMismatch ? "Close" : "Reject & Disconnect",
-                DefaultButton = ContentDialogButton.Primary,
-                XamlRoot = Content.XamlRoot
-            };
-
-            // Closing the dialog any way other than the primary button, Escape included, yields a
-            // non-primary result and so counts as a rejection for an unknown key.
-            var result = await dlg.ShowAsync();
-
-            if (e.Args.IsKeyMismatch)
-            {
-                await e.Tab.DisconnectAsync();
-            }
-            else if (result == ContentDialogResult.Primary)
-            {
-                await e.Tab.Session.SendInputAsync("yes\n");
-            }
-            else
-            {
-                await e.Tab.Session.SendInputAsync("no\n");
-                await e.Tab.DisconnectAsync();
+                await ViewModel.SaveSettingsAsync();
             }
         }
     }

@@ -18,7 +18,6 @@ using Microsoft.Windows.AppLifecycle;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using ZalveBex.App.Models;
 using ZalveBex.App.ViewModels;
 using Microsoft.UI.Xaml.Input;
 

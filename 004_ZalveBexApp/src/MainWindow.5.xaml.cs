@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.Web.Http;
 using ZalveBex.Core.Models;
-using ZalveBex.Core.ViewModels;
 using ZalveBex.Terminal;
 
 namespace ZalveBex.App;
@@ -121,34 +120,30 @@ public sealed partial class MainWindow : Window
             // cannot start; both failure paths turn them back on.
             applyUpdateBtn.IsEnabled = false;
             checkUpdateBtn.IsEnabled = false;
-            updateStatusText.Text = $"Downloading update v{availableManifest.LatestVersion}... This might take a moment.";
+            updateStatusText.Text = $"Downloading update v{availableManifest.Version}... This might take a moment.";
 
             try
             {
-                var updater = new ZalveBex.Updater.UpdateManager();
-                var outcome = await updater.ApplyBackgroundUpdateAsync(availableManifest);
+                string downloadDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalveBex", "updates");
+                var (downloaded, zipPath, error) = await ZalveBex.Updater.UpdateManager.DownloadAndVerifyAsync(availableManifest, downloadDir);
+                // The verified package is staged and the patcher that restarts ZalveBex is started
+                // by the updater itself.
+                var outcome = downloaded && zipPath != null && Environment.ProcessPath != null
+                    ? ZalveBex.Updater.UpdateManager.ApplyPortableUpdateAndRestart(zipPath, AppContext.BaseDirectory, Environment.ProcessPath)
+                    : (success: false, error);
 
-                if (outcome.Success)
+                if (outcome.success)
                 {
                     updateStatusText.Text = $"Update package successfully staged. Restarting ZalveBex to apply...";
                     // The short pause lets the staged message show before the process ends.
                     await Task.Delay(1500);
-                    // The launcher receives --replace followed by the quoted path of the running
-                    // executable, so a path with spaces stays one argument.
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                    {
-                        FileName = outcome.LauncherPath,
-                        Arguments = $"--replace \"{Environment.ProcessPath}\"",
-                        UseShellExecute = true,
-                        CreateNoWindow = true
-                    });
                     // Exits at once with code 0, so the dialog never returns and any unsaved edits
                     // in it are dropped.
                     Environment.Exit(0);
                 }
                 else
                 {
-                    updateStatusText.Text = "Update failed to apply automatically. Please download it manually from the download center.";
+                    updateStatusText.Text = $"Update failed to apply automatically: {outcome.error} Please download it manually from the download center.";
                     applyUpdateBtn.IsEnabled = true;
                     checkUpdateBtn.IsEnabled = true;
                 }
@@ -177,22 +172,22 @@ public sealed partial class MainWindow : Window
                 // Uses the URL as currently typed rather than the saved setting, so an address can
                 // be tested before saving.
                 string manifestUrl = manifestUrlBox.Text.Trim();
-                var updater = new ZalveBex.Updater.UpdateManager(manifestUrl);
-                var manifest = await updater.GetManifestAsync();
+                var check = await ZalveBex.Updater.UpdateManager.CheckForUpdatesAsync(manifestUrl, currentVer);
+                var manifest = check.LatestManifest;
 
                 if (manifest == null)
                 {
-                    updateStatusText.Text = "Could not retrieve manifest from update center.";
+                    updateStatusText.Text = $"Could not retrieve manifest from update center. {check.ErrorMessage}";
                 }
-                else if (updater.IsUpdateAvailable(manifest))
+                else if (check.IsUpdateAvailable)
                 {
                     availableManifest = manifest;
-                    updateStatusText.Text = $"New version available: v{manifest.LatestVersion} (published {manifest.ReleaseDate})";
+                    updateStatusText.Text = $"New version available: v{manifest.Version} (published {manifest.PublishDateUtc:d})";
                     applyUpdateBtn.Visibility = Visibility.Visible;
                 }
                 else
                 {
-                    updateStatusText.Text = $"You are up to date. (Center target: v{manifest.LatestVersion})";
+                    updateStatusText.Text = $"You are up to date. (Center target: v{manifest.Version})";
                 }
             }
             catch (Exception ex)

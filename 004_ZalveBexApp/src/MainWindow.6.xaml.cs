@@ -1,6 +1,6 @@
 /*
  * Builds its dialogs in code each time a button is clicked: a snippet library, a form for adding a
- * snippet, a broadcast prompt and a plain message box. The library works from a copy of the view
+ * snippet and a broadcast prompt. The library works from a copy of the view
  * model's snippets, which the category list and search box filter into a bound collection. Each
  * dialog is attached to this window through its XamlRoot and awaited, and the button the user
  * picks decides whether the view model is asked to run, save or broadcast. The view model owns the
@@ -315,19 +315,5 @@ public sealed partial class MainWindow : Window
         {
             await ViewModel.ExecuteBroadcastCommandAsync(promptBox.Text.Trim());
         }
-    }
-    /// <summary>
-    /// Shows one OK button and completes when the dialog closes.
-    /// </summary>
-    private async System.Threading.Tasks.Task ShowSimpleMessageAsync(string title, string message)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = title,
-            Content = message,
-            CloseButtonText = "OK",
-            XamlRoot = Content.XamlRoot
-        };
-        await dialog.ShowAsync();
     }
 }

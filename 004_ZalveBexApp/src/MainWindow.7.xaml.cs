@@ -109,7 +109,11 @@ public sealed partial class MainWindow : Window
             // The "*" filter allows any file, since key files often have no extension.
             picker.FileTypeFilter.Add("*");
             var file = await picker.PickSingleFileAsync();
-            if (file != null) keyBox.Text = file.Path;
+            if (file == null) return;
+            keyBox.Text = file.Path;
+            // Picking a key moves the default Agent choice to Public Key File and leaves an
+            // explicit choice alone.
+            if (authCombo.SelectedIndex == 0) authCombo.SelectedIndex = 1;
         };
 
         var keyRow = new Grid { Margin = new Thickness(0, 0, 0, 8) };
@@ -143,8 +147,9 @@ public sealed partial class MainWindow : Window
         var addFwdBtn = new Button { Content = "+" };
         addFwdBtn.Click += (_, _) =>
         {
-            // A missing, non-numeric, zero or negative source port makes the click do nothing.
-            if (!int.TryParse(fwdSrcBox.Text.Trim(), out int src) || src <= 0) return;
+            // A missing or non-numeric source port, or one outside 1 to 65535, makes the click do
+            // nothing.
+            if (!int.TryParse(fwdSrcBox.Text.Trim(), out int src) || src is < 1 or > 65535) return;
             // A blank or non-numeric destination port reuses the source port, so source 8080 with
             // an empty port field gives 8080 → 8080.
             int destPort = int.TryParse(fwdDestPortBox.Text.Trim(), out int dp) ? dp : src;

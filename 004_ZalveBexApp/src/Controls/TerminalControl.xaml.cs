@@ -213,6 +213,15 @@ public sealed partial class TerminalControl : UserControl
         PostJson(new { kind = "output", data = Convert.ToBase64String(bytes) });
     }
 
+    /// <summary>
+    /// Sends the terminal settings again after the app theme changed; before the page is ready the
+    /// "ready" handler sends them itself.
+    /// </summary>
+    public void RefreshTheme()
+    {
+        if (_xtermReady) ApplyTerminalSettings();
+    }
+
     private void ApplyTerminalSettings()
     {
         var profile = _viewModel?.Config.TerminalSettings;

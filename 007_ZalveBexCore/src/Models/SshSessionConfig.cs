@@ -52,6 +52,8 @@ public class PortForwardRule
 public class TerminalSettings
 {
     public int ScrollbackLines { get; set; } = 10000;
+    public int FontSize { get; set; } = 14;
+    public string FontFamily { get; set; } = "Cascadia Mono";
 }
 
 /// <summary>
