@@ -39,4 +39,13 @@ public class AppLogicTests
         var unknownSize = new SftpTransferJob { Status = TransferStatus.Completed };
         Assert.Equal(100, unknownSize.ProgressPercentage);
     }
+
+    [Theory]
+    [InlineData(false, 512, "512 B")]
+    [InlineData(false, 1536, "1.5 KB")]
+    [InlineData(true, 4096, "")]
+    public void SftpFileItem_FormatsSizeForTheFileList(bool isDirectory, long size, string expected)
+    {
+        Assert.Equal(expected, new SftpFileItem { IsDirectory = isDirectory, Size = size }.FormattedSize);
+    }
 }

@@ -30,6 +30,28 @@ public class SftpFileItem
     public long OwnerUid { get; set; }
     public long GroupGid { get; set; }
     public DateTime LastModified { get; set; }
+
+    public bool IsFile => !IsDirectory;
+
+    /// <summary>Size in B, KB, MB, GB or TB (1024 steps); blank for a directory.</summary>
+    public string FormattedSize
+    {
+        get
+        {
+            if (IsDirectory) return string.Empty;
+            string[] units = { "B", "KB", "MB", "GB", "TB" };
+            double size = Size;
+            int unit = 0;
+            while (size >= 1024 && unit < units.Length - 1)
+            {
+                size /= 1024;
+                unit++;
+            }
+            return unit == 0 ? $"{Size} B" : string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{size:0.#} {units[unit]}");
+        }
+    }
+
+    public string LastModifiedDisplay => LastModified.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 }
 
 public enum ConnectionStatus
