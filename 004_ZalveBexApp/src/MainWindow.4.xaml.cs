@@ -51,12 +51,13 @@ namespace ZalveBex.App
     {
         var actionCombo = new ComboBox { Header = "Select Action" };
         actionCombo.HorizontalAlignment = HorizontalAlignment.Stretch;
-        // These items' positions are the indexes 0 to 3 tested after the dialog closes, so
+        // These items' positions are the indexes 0 to 4 tested after the dialog closes, so
         // reordering them means changing the branches below.
         actionCombo.Items.Add("Import from PuTTY (Windows Registry)");
         actionCombo.Items.Add("Import from OpenSSH (~/.ssh/config)");
         actionCombo.Items.Add("Export Encrypted Session Backup (.ushbak)");
         actionCombo.Items.Add("Import Encrypted Session Backup (.ushbak)");
+        actionCombo.Items.Add("Import from KiTTY (sessions .ini file)");
         // Preselecting the first item gives a valid index even when Continue is pressed without
         // touching the list.
         actionCombo.SelectedIndex = 0;
@@ -166,6 +167,19 @@ namespace ZalveBex.App
                             await ShowInfoDialogAsync("Decryption Failed", ex.Message);
                         }
                     }
+                }
+            }
+            else if (selectedIndex == 4)
+            {
+                var iniPicker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
+                iniPicker.FileTypeFilter.Add(".ini");
+                iniPicker.FileTypeFilter.Add("*");
+                InitializeWithWindow.Initialize(iniPicker, WindowNative.GetWindowHandle(this));
+                var iniFile = await iniPicker.PickSingleFileAsync();
+                if (iniFile is not null)
+                {
+                    var importedCount = await ViewModel.ImportFromKittyIniAsync(iniFile.Path);
+                    await ShowInfoDialogAsync("Import Complete", $"Imported {importedCount} KiTTY session(s).");
                 }
             }
         }

@@ -514,6 +514,17 @@ public class MainViewModel : INotifyPropertyChanged
         return imported.Count;
     }
 
+    public async Task<int> ImportFromKittyIniAsync(string filePath)
+    {
+        var imported = KiTTYSessionImporter.ImportFromIni(await System.IO.File.ReadAllTextAsync(filePath));
+        foreach (var session in imported)
+        {
+            await _repo.SaveSessionAsync(session);
+        }
+        await LoadSessionsAsync();
+        return imported.Count;
+    }
+
     public async Task<int> ImportFromOpenSshConfigAsync()
     {
         var sshDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh");
