@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
                 var matchesSearch = string.IsNullOrWhiteSpace(query) ||
                                     snippet.Title.Contains(query, StringComparison.OrdinalIgnoreCase) ||
                                     snippet.CommandText.Contains(query, StringComparison.OrdinalIgnoreCase) ||
-                                    snippet.Description.Contains(query, StringComparison.OrdinalIgnoreCase);
+                                    snippet.Description?.Contains(query, StringComparison.OrdinalIgnoreCase) == true;
 
                 if (matchesCategory && matchesSearch)
                 {
