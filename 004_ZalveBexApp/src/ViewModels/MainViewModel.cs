@@ -458,14 +458,7 @@ public class MainViewModel : INotifyPropertyChanged
     {
         var json = await System.IO.File.ReadAllTextAsync(filePath);
         var imported = EncryptedBackupService.ImportEncrypted(json, passphrase);
-        // Each imported session is saved in turn and the list reloads once at the end. The
-        // returned count is the number decoded, not a count of new rows.
-        foreach (var session in imported)
-        {
-            await _repo.SaveSessionAsync(session);
-        }
-        await LoadSessionsAsync();
-        return imported.Count;
+        return await SaveImportedSessionsAsync(imported);
     }
 
     public async Task SaveSettingsAsync()
@@ -506,23 +499,12 @@ public class MainViewModel : INotifyPropertyChanged
     public async Task<int> ImportFromPuttyAsync()
     {
         var imported = PuTTYSessionImporter.ImportFromRegistry();
-        foreach (var session in imported)
-        {
-            await _repo.SaveSessionAsync(session);
-        }
-        await LoadSessionsAsync();
-        return imported.Count;
+        return await SaveImportedSessionsAsync(imported);
     }
 
     public async Task<int> ImportFromKittyIniAsync(string filePath)
     {
-        var imported = KiTTYSessionImporter.ImportFromIni(await System.IO.File.ReadAllTextAsync(filePath));
-        foreach (var session in imported)
-        {
-            await _repo.SaveSessionAsync(session);
-        }
-        await LoadSessionsAsync();
-        return imported.Count;
+        return await SaveImportedSessionsAsync(KiTTYSessionImporter.ImportFromIni(await System.IO.File.ReadAllTextAsync(filePath)));
     }
 
     public async Task<int> ImportFromOpenSshConfigAsync()
@@ -535,6 +517,15 @@ public class MainViewModel : INotifyPropertyChanged
 
         var content = await System.IO.File.ReadAllTextAsync(configPath);
         var imported = OpenSshConfigImporter.ImportFromConfig(content);
+        return await SaveImportedSessionsAsync(imported);
+    }
+
+    /// <summary>
+    /// Each imported session is saved in turn and the list reloads once at the end. The returned
+    /// count is the number imported, not a count of new rows.
+    /// </summary>
+    private async Task<int> SaveImportedSessionsAsync(List<SshSessionConfig> imported)
+    {
         foreach (var session in imported)
         {
             await _repo.SaveSessionAsync(session);
