@@ -370,7 +370,7 @@ public class OpenSshSession : ISshSession, IDisposable
             {
                 // Awaited after the handles are closed, so the loop can leave its blocking read
                 // and finish.
-                await _readTask;
+                await _readTask.ConfigureAwait(false);
             }
             catch { }
         }

@@ -115,6 +115,39 @@ public class OpenSshSessionTests
         Assert.Equal(("127.0.0.1", _server.Port), (challenge.Host, challenge.Port));
     }
 
+    [Fact]
+    public async Task AFailedStartReportsFailed()
+    {
+        using var session = new OpenSshSession(new SshSessionConfig { Host = "bad host" }, new AppSettings());
+        await Assert.ThrowsAsync<ArgumentException>(() => session.ConnectAsync());
+        Assert.Equal(ConnectionStatus.Failed, session.Status);
+    }
+
+    [Fact]
+    public async Task DisposeOnAThreadThatRunsPostsOnlyWhenFreeReturns()
+    {
+        var session = NewSession(HostKeyVerificationPolicy.AcceptNew, Path.Combine(_server.Dir, "known_hosts_dispose"));
+        await session.ConnectAsync();
+        Assert.Equal(ConnectionStatus.Connected, session.Status);
+
+        // Like a UI dispatcher: posted work runs only after the thread's current work ends.
+        var thread = new Thread(() =>
+        {
+            var context = new QueueingContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            session.Dispose();
+            while (context.Posted.TryDequeue(out var post)) post.Callback(post.State);
+        });
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromSeconds(10)), "Dispose waited on its own thread");
+    }
+
+    private sealed class QueueingContext : SynchronizationContext
+    {
+        public readonly ConcurrentQueue<(SendOrPostCallback Callback, object? State)> Posted = new();
+        public override void Post(SendOrPostCallback d, object? state) => Posted.Enqueue((d, state));
+    }
+
     internal static async Task WaitFor(Func<bool> condition)
     {
         for (int i = 0; i < 200 && !condition(); i++) await Task.Delay(100);

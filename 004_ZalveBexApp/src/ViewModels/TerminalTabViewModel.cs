@@ -55,6 +55,7 @@ public class TerminalTabViewModel : INotifyPropertyChanged, IDisposable
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(StatusDisplay));
                 OnPropertyChanged(nameof(StatusBadgeColor));
+                OnPropertyChanged(nameof(StatusBrush));
             }
         }
     }

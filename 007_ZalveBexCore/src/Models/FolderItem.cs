@@ -61,6 +61,6 @@ public enum ConnectionStatus
     Connected,
     Reconnecting,
     Failed,
-    Error,
+    Error = Failed,
     Idle
 }
