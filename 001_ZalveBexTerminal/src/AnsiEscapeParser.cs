@@ -34,7 +34,8 @@ namespace ZalveBex.Terminal
         
         /// <summary>
         /// Normal prints text and handles C0 controls. Escape follows ESC, Csi follows "ESC [" and
-        /// Osc follows "ESC ]". OscEsc follows an ESC seen inside an OSC.
+        /// Osc follows "ESC ]". OscEsc follows an ESC seen inside an OSC. Charset follows "ESC (" or
+        /// "ESC )" and drops the designator byte.
         /// </summary>
         private enum ParserState
         {
@@ -42,7 +43,8 @@ namespace ZalveBex.Terminal
             Escape,
             Csi,
             Osc,
-            OscEsc
+            OscEsc,
+            Charset
         }
 
         private ParserState _state = ParserState.Normal;
@@ -86,6 +88,9 @@ namespace ZalveBex.Terminal
                     {
                         _state = ParserState.Normal;
                     }
+                    break;
+                case ParserState.Charset:
+                    _state = ParserState.Normal;
                     break;
             }
         }
@@ -187,7 +192,7 @@ namespace ZalveBex.Terminal
                     break;
                 case '(':
                 case ')':
-                    _state = ParserState.Normal;
+                    _state = ParserState.Charset;
                     break;
                 default:
                     _state = ParserState.Normal;

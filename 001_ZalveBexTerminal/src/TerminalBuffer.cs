@@ -259,10 +259,16 @@ namespace ZalveBex.Terminal
 
             if (_savedScreen != null)
             {
+                // The saved screen may predate a resize, so it is brought to the current size,
+                // which also clamps the restored cursor.
+                int columns = Columns, rows = Rows;
                 _screen = _savedScreen;
                 _savedScreen = null;
+                Rows = _screen.Length;
+                Columns = _screen[0].Width;
                 CursorX = _savedMainCursorX;
                 CursorY = _savedMainCursorY;
+                Resize(columns, rows);
             }
 
             IsAlternateBuffer = false;

@@ -25,7 +25,8 @@ public class TerminalTests
     [Fact]
     public void SgrSetsColoursAndAttributesAndResets()
     {
-        var line = Feed("\x1b[1;31mA\x1b[38;2;255;128;0mB\x1b[48;5;196mC\x1b[0mD").GetScreenLine(0);
+        var line = Feed("\x1b[1;31mA\x1b[38;2;255;128;0mB\x1b[48;5;196mC\x1b(B\x1b[0mD").GetScreenLine(0);
+        Assert.Equal("ABCD", line.GetText());
         Assert.Equal(0x00CD3131u, line[0].ForegroundRgb);
         Assert.Equal(CellAttributes.Bold, line[0].Attributes);
         Assert.Equal(0x00FF8000u, line[1].ForegroundRgb);
@@ -81,6 +82,14 @@ public class TerminalTests
         Assert.False(buffer.IsAlternateBuffer);
         Assert.Equal("main", buffer.GetScreenLine(0).GetText());
         Assert.Equal(4, buffer.CursorX);
+
+        Feed("\x1b[5;20H\x1b[?1049h", buffer);
+        buffer.Resize(15, 8);
+        Feed("\x1b[?1049l", buffer);
+        Assert.Equal((8, 14, 4), (buffer.Rows, buffer.CursorX, buffer.CursorY));
+        Assert.Equal("main", buffer.GetScreenLine(0).GetText());
+        Feed("\x1b[8;1HZ", buffer);
+        Assert.Equal("Z", buffer.GetScreenLine(7).GetText());
     }
 
     [Fact]
