@@ -82,6 +82,12 @@ public class OpenSshSession : ISshSession, IDisposable
         if (Status == ConnectionStatus.Connecting || Status == ConnectionStatus.Connected) return;
 
         UpdateStatus(ConnectionStatus.Connecting, "Initializing SSH connection...");
+        // What a dropped or failed earlier start left behind is released before it is replaced.
+        _cts?.Dispose();
+        _pty?.Dispose();
+        _pipeProcess?.Dispose();
+        _pty = null;
+        _pipeProcess = null;
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         try
@@ -339,7 +345,9 @@ public class OpenSshSession : ISshSession, IDisposable
     /// </summary>
     public async Task DisconnectAsync()
     {
-        if (Status == ConnectionStatus.Disconnected) return;
+        // After a remote close the status is already Disconnected, but the handles are still
+        // released.
+        if (Status == ConnectionStatus.Disconnected && _pty == null && _pipeProcess == null) return;
 
         // Status changes first, so the reader loop's finally block does not report a remote close.
         UpdateStatus(ConnectionStatus.Disconnected, "Disconnected by user.");
@@ -353,11 +361,11 @@ public class OpenSshSession : ISshSession, IDisposable
                 _pty = null;
             }
 
-            if (_pipeProcess != null && !_pipeProcess.HasExited)
+            if (_pipeProcess != null)
             {
                 // Kills the whole process tree. Like disposing the pseudoconsole above, this ends
                 // the blocking read in the reader loop.
-                _pipeProcess.Kill(true);
+                if (!_pipeProcess.HasExited) _pipeProcess.Kill(true);
                 _pipeProcess.Dispose();
                 _pipeProcess = null;
             }

@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Reflection;
 using System.Text;
 using ZalveBex.Core.Events;
 using ZalveBex.Core.Models;
@@ -140,6 +142,19 @@ public class OpenSshSessionTests
         });
         thread.Start();
         Assert.True(thread.Join(TimeSpan.FromSeconds(10)), "Dispose waited on its own thread");
+    }
+
+    [Fact]
+    public async Task DisposeAfterARemoteCloseReleasesTheProcess()
+    {
+        var session = NewSession(HostKeyVerificationPolicy.AcceptNew, Path.Combine(_server.Dir, "known_hosts_exit"));
+        await session.ConnectAsync();
+        var process = (Process)typeof(OpenSshSession).GetField("_pipeProcess", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(session)!;
+        await session.SendInputAsync("exit\n");
+        await WaitFor(() => session.Status == ConnectionStatus.Disconnected);
+
+        session.Dispose();
+        Assert.Throws<InvalidOperationException>(() => process.Id);
     }
 
     private sealed class QueueingContext : SynchronizationContext
