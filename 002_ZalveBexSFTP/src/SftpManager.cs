@@ -116,20 +116,29 @@ public class SftpManager : ISftpService, IDisposable
             if (_client == null || !_client.IsConnected)
                 throw new InvalidOperationException("SFTP is not connected.");
 
-            using (var fileStream = File.OpenRead(localPath))
-            using (var uploadStream = _client.Create(tempRemote))
+            try
             {
-                var buffer = new byte[32768];
-                int bytesRead;
-                long totalRead = 0;
-
-                while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                using (var fileStream = File.OpenRead(localPath))
+                using (var uploadStream = _client.Create(tempRemote))
                 {
-                    cancellationToken.ThrowIfCancellationRequested();
-                    uploadStream.Write(buffer, 0, bytesRead);
-                    totalRead += bytesRead;
-                    progress?.Report(totalRead);
+                    var buffer = new byte[32768];
+                    int bytesRead;
+                    long totalRead = 0;
+
+                    while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        uploadStream.Write(buffer, 0, bytesRead);
+                        totalRead += bytesRead;
+                        progress?.Report(totalRead);
+                    }
                 }
+            }
+            catch
+            {
+                // A cancelled or failed transfer leaves no partial temporary file behind.
+                try { _client.DeleteFile(tempRemote); } catch { }
+                throw;
             }
 
             if (_client.Exists(remotePath))
@@ -158,20 +167,29 @@ public class SftpManager : ISftpService, IDisposable
                 Directory.CreateDirectory(localDir);
             }
 
-            using (var remoteStream = _client.OpenRead(remotePath))
-            using (var localStream = File.Create(tempLocal))
+            try
             {
-                var buffer = new byte[32768];
-                int bytesRead;
-                long totalRead = 0;
-
-                while ((bytesRead = remoteStream.Read(buffer, 0, buffer.Length)) > 0)
+                using (var remoteStream = _client.OpenRead(remotePath))
+                using (var localStream = File.Create(tempLocal))
                 {
-                    cancellationToken.ThrowIfCancellationRequested();
-                    localStream.Write(buffer, 0, bytesRead);
-                    totalRead += bytesRead;
-                    progress?.Report(totalRead);
+                    var buffer = new byte[32768];
+                    int bytesRead;
+                    long totalRead = 0;
+
+                    while ((bytesRead = remoteStream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        localStream.Write(buffer, 0, bytesRead);
+                        totalRead += bytesRead;
+                        progress?.Report(totalRead);
+                    }
                 }
+            }
+            catch
+            {
+                // A cancelled or failed transfer leaves no partial temporary file behind.
+                File.Delete(tempLocal);
+                throw;
             }
 
             if (File.Exists(localPath))
