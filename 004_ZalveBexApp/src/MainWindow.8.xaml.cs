@@ -200,13 +200,14 @@ public sealed partial class MainWindow : Window
             host = split[1];
         }
 
-        // The first ':' splits host from port. A port that does not parse, as in "host:abc",
-        // leaves the port at 22.
-        if (host.Contains(':'))
+        // A single ':' splits host from port, while a plain IPv6 address, with several, is kept
+        // whole. A port that does not parse or lies outside 1 to 65535, as in "host:abc", leaves
+        // the port at 22.
+        if (host.Contains(':') && host.IndexOf(':') == host.LastIndexOf(':'))
         {
             var split = host.Split(':', 2);
             host = split[0];
-            if (int.TryParse(split[1], out int parsedPort)) port = parsedPort;
+            if (int.TryParse(split[1], out int parsedPort) && HostValidator.IsValidPort(parsedPort)) port = parsedPort;
         }
 
         if (!HostValidator.IsValidHost(host))

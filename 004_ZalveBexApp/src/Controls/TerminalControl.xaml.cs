@@ -193,11 +193,11 @@ public sealed partial class TerminalControl : UserControl
         }
 
         // Buffering and posting both run in the queued callback on the control's dispatcher, where
-        // the "ready" handler also drains the buffer. Chunks that arrive before the page is ready
-        // are kept rather than dropped.
+        // the "ready" handler also drains the buffer. Chunks that arrive before the page is ready,
+        // or while older ones still wait for that flush, are kept behind them rather than dropped.
         DispatcherQueue.TryEnqueue(() =>
         {
-            if (!_xtermReady)
+            if (!_xtermReady || _pendingOutput.Count > 0)
             {
                 _pendingOutput.Add(e.Data);
                 return;

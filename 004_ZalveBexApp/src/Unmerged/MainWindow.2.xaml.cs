@@ -1,9 +1,9 @@
 /*
  * When the session editor dialog opens, this looks up its named controls and attaches two click
  * handlers. Browse opens a file picker and writes the chosen key path into the key box. Add
- * validates the port fields and appends a rule to a local list copied from the session being
- * edited. RefreshList redraws one row per rule in that list, and each row's remove button deletes
- * its rule and redraws.
+ * validates the port fields and appends a rule to the forwarding rules of the session being
+ * edited. RefreshList draws one row per rule in that list when the dialog opens and after each
+ * change, and each row's remove button deletes its rule and redraws.
  */
 using System.Runtime.InteropServices;
 using WinRT.Interop;
@@ -57,9 +57,9 @@ public sealed partial class MainWindow : Window
         var fwdDestHostBox   = (TextBox)    sender.FindName("FwdDestHostBox");
         var btnAddFwd        = (Button)     sender.FindName("BtnAddForward");
 
-        // Work with a mutable local copy of the session's forwarding rules
-        var forwards = new List<ZalveBex.Core.Models.PortForwardRule>(
-            _viewModel.EditingSession?.PortForwards ?? []);
+        // The session's own forwarding rules are edited, so what is added or removed is saved
+        // with it.
+        var forwards = _viewModel.EditingSession?.PortForwards ?? [];
 
         void RefreshList()
         {
@@ -93,6 +93,7 @@ public sealed partial class MainWindow : Window
                 forwardsListPanel.Children.Add(row);
             }
         }
+        RefreshList();
 
         btnAddFwd.Click += (s, args) =>
         {

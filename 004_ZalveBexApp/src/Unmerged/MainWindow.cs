@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Window
         sessionMenu.Items.Add(CreateMenuItem("Favorito", OnSessionFavoriteClicked));
         sessionMenu.Items.Add(CreateMenuItem("Excluir", OnSessionDeleteClicked));
 
-        var sessionList = new ListView { SelectionMode = ListViewSelectionMode.Single };
+        var sessionList = new ListView { SelectionMode = ListViewSelectionMode.Single, ItemsSource = ViewModel.FilteredSessions, DisplayMemberPath = "Name" };
         sessionList.DoubleTapped += OnSessionDoubleTapped;
         // With T as object, any element that has a non-null DataContext opens the menu; if the
         // element under the pointer has a null DataContext, no menu opens.
@@ -251,7 +251,7 @@ public sealed partial class MainWindow : Window
         // until their visibility and track sizes are changed.
         SplitDivider = new Border
         {
-            Background = new SolidColorBrush(Colors.Gray),
+            Background = new SolidColorBrush(Microsoft.UI.Colors.Gray),
             Visibility = Visibility.Collapsed
         };
         Grid.SetColumn(SplitDivider, 1);

@@ -182,6 +182,9 @@ public class SftpViewModel : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
+            // The path goes back to the folder the list still shows, so uploads, new folders and
+            // renames are not made in a folder that failed to open.
+            RemoteCurrentPath = _sftp.CurrentRemoteDirectory;
             StatusMessage = $"Remote error: {ex.Message}";
         }
         finally
@@ -192,8 +195,8 @@ public class SftpViewModel : INotifyPropertyChanged, IDisposable
 
     public async Task NavigateRemoteAsync(string path)
     {
-        // The path is set before listing. If the listing fails, RemoteCurrentPath holds the
-        // requested path while RemoteFiles still shows the previous folder.
+        // The path is set before listing. If the listing fails, RemoteCurrentPath returns to the
+        // folder that RemoteFiles still shows.
         RemoteCurrentPath = path;
         await RefreshRemoteFilesAsync();
     }

@@ -262,6 +262,7 @@ public class TerminalTabViewModel : INotifyPropertyChanged, IDisposable
         // Each start resets the count, so after a reconnect the display shows time since that
         // connection, not since the tab opened.
         _duration = TimeSpan.Zero;
+        _durationTimer?.Stop();
         _durationTimer = _dispatcher.CreateTimer();
         _durationTimer.Interval = TimeSpan.FromSeconds(1);
         _durationTimer.Tick += (s, e) =>
@@ -282,6 +283,9 @@ public class TerminalTabViewModel : INotifyPropertyChanged, IDisposable
 
     private void OnSessionStateChanged(object? sender, SessionStateChangedEventArgs e)
     {
+        // Read when the change is raised, since a reconnect clears the flag before the queued
+        // update runs.
+        bool userInitiated = _userInitiatedDisconnect;
         _dispatcher.TryEnqueue(() =>
         {
             Status = e.NewStatus;
@@ -298,7 +302,7 @@ public class TerminalTabViewModel : INotifyPropertyChanged, IDisposable
 
             // Auto-reconnect needs a Disconnected status, no deliberate disconnect and no retry
             // loop already running; the AutoReconnect setting then decides.
-            if (e.NewStatus == ConnectionStatus.Disconnected && !_userInitiatedDisconnect && !_isReconnecting)
+            if (e.NewStatus == ConnectionStatus.Disconnected && !userInitiated && !_isReconnecting)
             {
                 if (_settings?.AutoReconnect == true)
                 {
