@@ -34,8 +34,8 @@ namespace ZalveBex.Terminal
         
         /// <summary>
         /// Normal prints text and handles C0 controls. Escape follows ESC, Csi follows "ESC [" and
-        /// Osc follows "ESC ]". OscEsc follows an ESC seen inside an OSC. Charset follows "ESC (" or
-        /// "ESC )" and drops the designator byte.
+        /// Osc follows "ESC ]". OscEsc follows an ESC seen inside an OSC. Charset follows "ESC (",
+        /// "ESC )", "ESC *" or "ESC +" and drops the designator byte.
         /// </summary>
         private enum ParserState
         {
@@ -158,15 +158,16 @@ namespace ZalveBex.Terminal
                     _oscBuffer.Clear();
                     break;
                 // ESC 7 and ESC 8 share one saved position, and a second ESC 7 overwrites it.
-                // Colours and attributes are not saved.
+                // Colours and attributes are not saved. A position saved before the screen shrank
+                // is restored inside it.
                 case '7':
                     _savedCursorX = buffer.CursorX;
                     _savedCursorY = buffer.CursorY;
                     _state = ParserState.Normal;
                     break;
                 case '8':
-                    buffer.CursorX = _savedCursorX;
-                    buffer.CursorY = _savedCursorY;
+                    buffer.CursorX = Math.Min(_savedCursorX, buffer.Columns - 1);
+                    buffer.CursorY = Math.Min(_savedCursorY, buffer.Rows - 1);
                     _state = ParserState.Normal;
                     break;
                 // Reverse index: at the top margin the region scrolls down one line. Elsewhere the
@@ -192,6 +193,8 @@ namespace ZalveBex.Terminal
                     break;
                 case '(':
                 case ')':
+                case '*':
+                case '+':
                     _state = ParserState.Charset;
                     break;
                 default:

@@ -44,6 +44,12 @@ public class TerminalTests
         Assert.Equal((0, 0), (buffer.CursorX, buffer.CursorY));
         Feed("\x1b[99B\x1b[99C", buffer);
         Assert.Equal((19, 4), (buffer.CursorX, buffer.CursorY));
+
+        var parser = new AnsiEscapeParser();
+        var shrunk = Feed("\x1b[10;20H\u001b7", new TerminalBuffer(20, 10, 100), parser);
+        shrunk.Resize(12, 6);
+        Feed("\u001b8\x1b[J", shrunk, parser);
+        Assert.Equal((11, 5), (shrunk.CursorX, shrunk.CursorY));
     }
 
     [Fact]
