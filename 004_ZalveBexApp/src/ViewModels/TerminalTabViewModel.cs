@@ -262,7 +262,7 @@ public class TerminalTabViewModel : INotifyPropertyChanged, IDisposable
         // Each start resets the count, so after a reconnect the display shows time since that
         // connection, not since the tab opened.
         _duration = TimeSpan.Zero;
-        _durationTimer?.Stop();
+        StopDurationTimer();
         _durationTimer = _dispatcher.CreateTimer();
         _durationTimer.Interval = TimeSpan.FromSeconds(1);
         _durationTimer.Tick += (s, e) =>
