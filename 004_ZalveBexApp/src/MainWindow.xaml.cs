@@ -1,7 +1,7 @@
 /*
  * Acts as the code-behind for the main window, turning clicks, key accelerators and view-model
  * events into dialogs that are built in code and into calls on MainViewModel. The constructor in
- * MainWindow.8.xaml.cs subscribes to host-key challenges and property changes, loads the XAML and
+ * MainWindow.Toolbar.cs subscribes to host-key challenges and property changes, loads the XAML and
  * then starts initialization without waiting for it; the saved theme and the optional update check
  * are applied only after that initialization finishes. A change of the selected tab and the split buttons both
  * end in UpdateSplitLayout, which resizes the terminal grid's rows and columns. Each dialog method

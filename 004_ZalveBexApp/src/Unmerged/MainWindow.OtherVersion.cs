@@ -2,9 +2,9 @@
  * Not built (see the csproj and the README): members of another version of MainWindow, built on
  * types this program does not have (SshService, SftpService, StoredCredential, EnvironmentParser,
  * PasswordGenerator, SnippetItemViewModel, SshCommandSnippet, config.Password/Group). The last
- * member is the plainer new-session dialog of MainWindow.8.xaml.cs, which the session editor in
- * MainWindow.7.xaml.cs (new and edit) replaces. The window's built members stand in
- * MainWindow.xaml.cs and MainWindow.3.xaml.cs to MainWindow.8.xaml.cs.
+ * member is the plainer new-session dialog of MainWindow.Toolbar.cs, which the session editor in
+ * MainWindow.SessionEditor.cs (new and edit) replaces. The window's built members stand in
+ * MainWindow.xaml.cs and the other MainWindow.*.cs files beside it.
  */
 namespace ZalveBex.App
 {
