@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Window
 
                 if (outcome.success)
                 {
-                    updateStatusText.Text = $"Update package successfully staged. Restarting ZalveBex to apply...";
+                    updateStatusText.Text = "Update package successfully staged. Restarting ZalveBex to apply...";
                     // The short pause lets the staged message show before the process ends.
                     await Task.Delay(1500);
                     // Exits at once with code 0, so the dialog never returns and any unsaved edits

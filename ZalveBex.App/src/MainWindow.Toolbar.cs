@@ -55,18 +55,18 @@ public sealed partial class MainWindow : Window
             titleBar.ButtonBackgroundColor = Colors.Transparent;
             titleBar.ButtonInactiveBackgroundColor = Colors.Transparent;
             // 228,228,231 is #E4E4E7, the same light grey used for the title text in the XAML.
-            titleBar.ButtonForegroundColor = Microsoft.UI.ColorHelper.FromArgb(255, 228, 228, 231);
+            titleBar.ButtonForegroundColor = ColorHelper.FromArgb(255, 228, 228, 231);
             titleBar.ButtonHoverForegroundColor = Colors.White;
             // 45,45,52 is #2D2D34 for hover and 63,63,70 is #3F3F46 for pressed, both a little
             // lighter than the #1F1F23 title bar.
-            titleBar.ButtonHoverBackgroundColor = Microsoft.UI.ColorHelper.FromArgb(255, 45, 45, 52);
-            titleBar.ButtonPressedBackgroundColor = Microsoft.UI.ColorHelper.FromArgb(255, 63, 63, 70);
+            titleBar.ButtonHoverBackgroundColor = ColorHelper.FromArgb(255, 45, 45, 52);
+            titleBar.ButtonPressedBackgroundColor = ColorHelper.FromArgb(255, 63, 63, 70);
             // 113,113,122 is #71717A, the same grey as the idle status dot.
-            titleBar.ButtonInactiveForegroundColor = Microsoft.UI.ColorHelper.FromArgb(255, 113, 113, 122);
+            titleBar.ButtonInactiveForegroundColor = ColorHelper.FromArgb(255, 113, 113, 122);
             
-            string iconPath = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico");
+            string iconPath = Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico");
             // The icon is optional: when the file is absent the window keeps its default icon.
-            if (System.IO.File.Exists(iconPath))
+            if (File.Exists(iconPath))
             {
                 AppWindow.SetIcon(iconPath);
             }
@@ -252,9 +252,9 @@ public sealed partial class MainWindow : Window
         var found = new List<string>();
         try
         {
-            var sshDir = System.IO.Path.Combine(
+            var sshDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh");
-            if (!System.IO.Directory.Exists(sshDir)) return found;
+            if (!Directory.Exists(sshDir)) return found;
 
             // Well-known files in ~/.ssh that are not private keys
             var skipFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -262,9 +262,9 @@ public sealed partial class MainWindow : Window
                 "config", "known_hosts", "known_hosts.old", "authorized_keys", "environment",
             };
 
-            foreach (var file in System.IO.Directory.GetFiles(sshDir))
+            foreach (var file in Directory.GetFiles(sshDir))
             {
-                var fileName = System.IO.Path.GetFileName(file);
+                var fileName = Path.GetFileName(file);
 
                 // Skip .pub files and known non-key files
                 if (fileName.EndsWith(".pub", StringComparison.OrdinalIgnoreCase)) continue;

@@ -230,7 +230,7 @@ public class ConPtyHelper : IDisposable
                 0,
                 (nint)PROC_THREAD_ATTRIBUTE_PSEUDOCONSOLE,
                 _hPC,
-                (nint)nint.Size,
+                nint.Size,
                 nint.Zero,
                 nint.Zero))
             {

@@ -66,7 +66,7 @@ public class OpenSshSession : ISshSession, IDisposable
         _logger = logger;
         // The buffer starts at 80x24, matching TerminalColumns and TerminalRows. Scrollback
         // defaults to 10000 lines when no terminal settings are given.
-        _buffer = new TerminalBuffer(80, 24, config.TerminalSettings?.ScrollbackLines ?? 10000);
+        _buffer = new TerminalBuffer(TerminalColumns, TerminalRows, config.TerminalSettings?.ScrollbackLines ?? 10000);
         _parser = new AnsiEscapeParser();
     }
 
@@ -125,8 +125,8 @@ public class OpenSshSession : ISshSession, IDisposable
                     RedirectStandardError = true,
                     UseShellExecute = false,
                     CreateNoWindow = true,
-                    StandardOutputEncoding = System.Text.Encoding.UTF8,
-                    StandardErrorEncoding = System.Text.Encoding.UTF8
+                    StandardOutputEncoding = Encoding.UTF8,
+                    StandardErrorEncoding = Encoding.UTF8
                 };
 
                 _pipeProcess = Process.Start(psi);

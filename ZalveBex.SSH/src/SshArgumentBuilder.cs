@@ -67,7 +67,7 @@ public static class SshArgumentBuilder
         args.Add("-o");
         // With ServerAliveInterval 15, ssh drops the link after 3 unanswered probes, about 45
         // seconds.
-        args.Add($"ServerAliveCountMax=3");
+        args.Add("ServerAliveCountMax=3");
         args.Add("-o");
         args.Add($"ConnectTimeout={timeout}");
 

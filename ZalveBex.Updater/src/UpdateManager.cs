@@ -245,7 +245,7 @@ namespace ZalveBex.Updater
 
                 ZipFile.ExtractToDirectory(verifiedZipPath, stagingDir, true);
 
-                string batchPath = Path.Combine(updateWorkDir, "apply-update.ps1");
+                string scriptPath = Path.Combine(updateWorkDir, "apply-update.ps1");
                 // The script waits on this PID so the install folder is written only after this
                 // process has exited or the wait has timed out.
                 int currentPid = Environment.ProcessId;
@@ -261,7 +261,7 @@ Remove-Item -Path $Staging -Recurse -Force -ErrorAction SilentlyContinue
 Start-Process -FilePath $Exe
 ";
                 // The script file is rewritten on every update.
-                File.WriteAllText(batchPath, script);
+                File.WriteAllText(scriptPath, script);
 
                 var psi = new ProcessStartInfo
                 {
@@ -277,7 +277,7 @@ Start-Process -FilePath $Exe
                 psi.ArgumentList.Add("-ExecutionPolicy");
                 psi.ArgumentList.Add("Bypass");
                 psi.ArgumentList.Add("-File");
-                psi.ArgumentList.Add(batchPath);
+                psi.ArgumentList.Add(scriptPath);
                 psi.ArgumentList.Add("-TargetPid");
                 psi.ArgumentList.Add(currentPid.ToString());
                 psi.ArgumentList.Add("-Staging");

@@ -167,8 +167,7 @@ public class MainViewModel : INotifyPropertyChanged
         // that Settings is ready for tabs opened afterwards.
         await _repo.InitializeAsync();
 
-        var settings = await _repo.GetSettingsAsync();
-        Settings = settings;
+        Settings = await _repo.GetSettingsAsync();
 
         await LoadFoldersAsync();
         await LoadSessionsAsync();
