@@ -109,7 +109,7 @@ namespace ZalveBex.App
                 if (backupFile is not null)
                 {
                     var passphraseBox = new PasswordBox { Header = "Enter a strong passphrase to encrypt this backup:" };
-                    var ppDialog = new ContentDialog
+                    var passphraseDialog = new ContentDialog
                     {
                         Title = "Backup Passphrase",
                         Content = passphraseBox,
@@ -117,10 +117,10 @@ namespace ZalveBex.App
                         CloseButtonText = "Cancel",
                         XamlRoot = this.Content.XamlRoot
                     };
-                    var ppResult = await ppDialog.ShowAsync();
+                    var passphraseResult = await passphraseDialog.ShowAsync();
                     // The export runs only when the user presses Export and the passphrase is not
                     // empty; otherwise nothing is written through the view model.
-                    if (ppResult == ContentDialogResult.Primary && !string.IsNullOrEmpty(passphraseBox.Password))
+                    if (passphraseResult == ContentDialogResult.Primary && !string.IsNullOrEmpty(passphraseBox.Password))
                     {
                         await ViewModel.ExportEncryptedBackupAsync(backupFile.Path, passphraseBox.Password);
                         await ShowInfoDialogAsync("Backup Exported", $"Encrypted backup saved to:\n{backupFile.Path}");
@@ -143,7 +143,7 @@ namespace ZalveBex.App
                 if (backupFile is not null)
                 {
                     var passphraseBox = new PasswordBox { Header = "Enter backup decryption passphrase:" };
-                    var ppDialog = new ContentDialog
+                    var passphraseDialog = new ContentDialog
                     {
                         Title = "Decrypt Backup",
                         Content = passphraseBox,
@@ -151,8 +151,8 @@ namespace ZalveBex.App
                         CloseButtonText = "Cancel",
                         XamlRoot = this.Content.XamlRoot
                     };
-                    var ppResult = await ppDialog.ShowAsync();
-                    if (ppResult == ContentDialogResult.Primary && !string.IsNullOrEmpty(passphraseBox.Password))
+                    var passphraseResult = await passphraseDialog.ShowAsync();
+                    if (passphraseResult == ContentDialogResult.Primary && !string.IsNullOrEmpty(passphraseBox.Password))
                     {
                         // Only the restore is wrapped: any exception it throws is caught and its
                         // message shown under the title Decryption Failed, whatever the actual

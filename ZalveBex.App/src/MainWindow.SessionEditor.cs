@@ -125,7 +125,7 @@ public sealed partial class MainWindow : Window
         keyRow.Children.Add(keyBrowseBtn);
 
         var proxyBox = new TextBox { Header = "ProxyJump (-J, optional)", Text = existing?.ProxyJump ?? string.Empty, PlaceholderText = "e.g. jump@bastion.example.com:22", Margin = new Thickness(0, 0, 0, 8) };
-        var wdBox = new TextBox { Header = "Default Working Directory (optional)", Text = existing?.DefaultWorkingDirectory ?? string.Empty, PlaceholderText = "e.g. /var/www/app", Margin = new Thickness(0, 0, 0, 8) };
+        var workingDirectoryBox = new TextBox { Header = "Default Working Directory (optional)", Text = existing?.DefaultWorkingDirectory ?? string.Empty, PlaceholderText = "e.g. /var/www/app", Margin = new Thickness(0, 0, 0, 8) };
 
         // ---- Port forwarding rules section ----
         var forwards = new List<PortForwardRule>(existing?.PortForwards ?? new List<PortForwardRule>());
@@ -187,7 +187,7 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(credCombo);
         panel.Children.Add(keyRow);
         panel.Children.Add(proxyBox);
-        panel.Children.Add(wdBox);
+        panel.Children.Add(workingDirectoryBox);
         panel.Children.Add(new TextBlock { Text = "Port Forwarding Rules", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Margin = new Thickness(0, 4, 0, 4) });
         panel.Children.Add(forwardsListPanel);
         panel.Children.Add(addFwdRow);
@@ -247,7 +247,7 @@ public sealed partial class MainWindow : Window
             config.CredentialId = chosenCredId;
             config.PrivateKeyPath = chosenKeyPath;
             config.ProxyJump = string.IsNullOrWhiteSpace(proxyBox.Text) ? null : proxyBox.Text.Trim();
-            config.DefaultWorkingDirectory = string.IsNullOrWhiteSpace(wdBox.Text) ? null : wdBox.Text.Trim();
+            config.DefaultWorkingDirectory = string.IsNullOrWhiteSpace(workingDirectoryBox.Text) ? null : workingDirectoryBox.Text.Trim();
             // The config takes the dialog's list itself, not a copy.
             config.PortForwards = forwards;
             config.UpdatedUtc = DateTime.UtcNow;

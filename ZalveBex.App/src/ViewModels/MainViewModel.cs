@@ -269,11 +269,11 @@ public class MainViewModel : INotifyPropertyChanged
                 favGroup.Sessions.Add(item);
             }
 
-            var fKey = string.IsNullOrWhiteSpace(item.FolderId) ? "General" : item.FolderId.Trim();
-            if (!folderDict.TryGetValue(fKey, out var group))
+            var folderKey = string.IsNullOrWhiteSpace(item.FolderId) ? "General" : item.FolderId.Trim();
+            if (!folderDict.TryGetValue(folderKey, out var group))
             {
-                group = new SessionFolderGroup { FolderName = fKey };
-                folderDict[fKey] = group;
+                group = new SessionFolderGroup { FolderName = folderKey };
+                folderDict[folderKey] = group;
             }
             group.Sessions.Add(item);
         }
